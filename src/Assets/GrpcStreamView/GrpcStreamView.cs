@@ -215,36 +215,43 @@ namespace MrGrpcStreamView
         {
             fpsThread = new Thread(() =>
             {
-                while (shouldFpsCheck)
+                try
                 {
-                    Thread.Sleep(1000);
-
-                    if (isShowingScreen)
+                    while (shouldFpsCheck)
                     {
-                        UnityMainThreadDispatcher.Instance().Enqueue(() =>
-                        {
-                            if (fpsValList.Count > 0)
-                            {
-                                var sumF = fpsValList.Sum();
-                                if (sumF > 0)
-                                {
-                                    var fps = sumF / fpsValList.Count;
+                        Thread.Sleep(1000);
 
-                                    fpsTxt.text = string.Format("FPS : {0}", fps);   
+                        if (isShowingScreen)
+                        {
+                            UnityMainThreadDispatcher.Instance().Enqueue(() =>
+                            {
+                                if (fpsValList.Count > 0)
+                                {
+                                    var sumF = fpsValList.Sum();
+                                    if (sumF > 0)
+                                    {
+                                        var fps = sumF / fpsValList.Count;
+
+                                        fpsTxt.text = string.Format("FPS : {0}", fps);   
                                     
-                                    fpsValList.Clear();
+                                        fpsValList.Clear();
+                                    }
+                                    else
+                                    {
+                                        Debug.Log("FPS : 0");
+                                    }
                                 }
                                 else
                                 {
-                                    Debug.Log("FPS : 0");
-                                }
-                            }
-                            else
-                            {
-                                Debug.Log("FPS : 0");   
-                            }  
-                        });
+                                    Debug.Log("FPS : 0");   
+                                }  
+                            });
+                        }
                     }
+                }
+                catch (ThreadInterruptedException)
+                {
+                    // StopFpsSchedule interrupts the sleep: the thread ends
                 }
             });
 
@@ -871,6 +878,7 @@ namespace MrGrpcStreamView
             if (streamData != null && streamData.Image != null && streamData.Image.Length > 0)
             {
                 var data = streamData.Image.ToByteArray();
+                currentData = data;
                 
                 Log($"CallAPI => dataLength : {streamData.Image.Length}");
 

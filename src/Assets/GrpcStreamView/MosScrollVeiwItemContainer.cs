@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -17,5 +20,38 @@ namespace MrGrpcStreamView
 
         public string Message { get; set; }
         public int MessageType { get; set; } = MSG_TYPE_INFO;
+    }
+
+    /// <summary>
+    /// Status log panel
+    /// </summary>
+    public class MosScrollVeiwItemContainer : MonoBehaviour
+    {
+        public TMP_Text contentText;
+
+        private readonly List<StatusModel> items = new List<StatusModel>();
+
+        // Past the end inserts at the end
+        public void InsertItem(int index, StatusModel item, bool updateUI)
+        {
+            items.Insert(Math.Min(index, items.Count), item);
+
+            if (updateUI)
+            {
+                UpdateUI();
+            }
+        }
+
+        public void ClearItem()
+        {
+            items.Clear();
+            UpdateUI();
+        }
+
+        public void UpdateUI()
+        {
+            contentText.text = string.Join("\n", items.Select(item =>
+                item.MessageType == StatusModel.MSG_TYPE_ERROR ? $"<color=red>{item.Message}</color>" : item.Message));
+        }
     }
 }
