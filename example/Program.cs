@@ -1,10 +1,5 @@
-// The start: does the Unity player's part for one screen. Builds the screen as its scene would, runs frames about 60
-// a second, and between frames applies typed lines:
-//   <object name> <public method> [argument]   a scene's button calling its handler, e.g. "GrpcStreamView_1_A StartStream"
-//   type <input object> <text>                 typing into an input field, e.g. "type InputHost localhost"
-//   tap                                        pointer down, up and click on the screen
-//   screen                                     each active object's name with its text
-// Application.Quit or the end of input ends it.
+// The start: does the Unity player's part for one screen (README: the typed lines it takes). Application.Quit
+// or the end of input ends it.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -77,7 +72,6 @@ namespace Example
             view.fullSizeIconSprites_Down = new Sprite();
             view.fullSizeBtnSprite = scene.Add<Image>("FullSizeBtn", at);
             view.streamImage = scene.Add<RawImage>("StreamImage", at);
-            view.txtStatus = scene.Add<TMP_Text>("TxtStatus", at);
             view.screenInfoTxt = scene.Add<TMP_Text>("ScreenInfo", at);
             view.fpsTxt = scene.Add<TMP_Text>("Fps", at);
             view.carDetectedIcon = scene.Add("CarDetectedIcon", at);

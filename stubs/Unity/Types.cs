@@ -94,37 +94,22 @@ namespace UnityEngine
         private static int BigEndian(byte[] data, int at) => data[at] << 24 | data[at + 1] << 16 | data[at + 2] << 8 | data[at + 3];
     }
 
-    // key=value lines in PlayerPrefs.txt under Application.persistentDataPath
+    // key=value lines in PlayerPrefs.txt under Application.persistentDataPath, written at once
     public static class PlayerPrefs
     {
-        private static readonly Dictionary<string, string> values = new Dictionary<string, string>();
-        private static string loadedFrom;
+        private static readonly object fileLock = new object();
 
         private static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.txt");
 
-        private static Dictionary<string, string> Values()
-        {
-            if (loadedFrom != FilePath)
-            {
-                loadedFrom = FilePath;
-                values.Clear();
-                foreach (var line in File.Exists(FilePath) ? File.ReadAllLines(FilePath) : new string[0])
-                {
-                    var at = line.IndexOf('=');
-                    if (at > 0)
-                    {
-                        values[line.Substring(0, at)] = line.Substring(at + 1);
-                    }
-                }
-            }
-            return values;
-        }
+        private static Dictionary<string, string> Load() => File.Exists(FilePath)
+            ? File.ReadAllLines(FilePath).Where(l => l.Contains('=')).ToDictionary(l => l.Substring(0, l.IndexOf('=')), l => l.Substring(l.IndexOf('=') + 1))
+            : new Dictionary<string, string>();
 
         public static string GetString(string key, string defaultValue)
         {
-            lock (values)
+            lock (fileLock)
             {
-                return Values().TryGetValue(key, out var value) ? value : defaultValue;
+                return Load().TryGetValue(key, out var value) ? value : defaultValue;
             }
         }
 
@@ -132,9 +117,12 @@ namespace UnityEngine
 
         public static void SetString(string key, string value)
         {
-            lock (values)
+            lock (fileLock)
             {
-                Values()[key] = value;
+                var values = Load();
+                values[key] = value;
+                Directory.CreateDirectory(Application.persistentDataPath);
+                File.WriteAllLines(FilePath, values.Select(v => v.Key + "=" + v.Value));
             }
         }
 
@@ -142,11 +130,6 @@ namespace UnityEngine
 
         public static void Save()
         {
-            lock (values)
-            {
-                Directory.CreateDirectory(Application.persistentDataPath);
-                File.WriteAllLines(FilePath, Values().Select(v => v.Key + "=" + v.Value));
-            }
         }
     }
 }
