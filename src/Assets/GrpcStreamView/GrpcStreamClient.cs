@@ -64,7 +64,7 @@ namespace MrGrpcStreamView
                         return;
                     }
                 }
-                catch (RpcException)
+                catch (Exception e) when (e is RpcException || e is ObjectDisposedException)
                 {
                 }
 
@@ -96,6 +96,7 @@ namespace MrGrpcStreamView
             {
                 if (channel == null || channel.Target != target)
                 {
+                    // a call still on the old channel fails
                     channel?.ShutdownAsync();
 
                     channel = new Channel(target, ChannelCredentials.Insecure, new[] { new ChannelOption("grpc.max_reconnect_backoff_ms", 1000) });
@@ -114,7 +115,7 @@ namespace MrGrpcStreamView
             {
                 return client?.GetStreaming(token, new CallOptions(deadline: DateTime.UtcNow.AddSeconds(CALL_TIMEOUT_SEC)).WithWaitForReady());
             }
-            catch (RpcException)
+            catch (Exception e) when (e is RpcException || e is ObjectDisposedException)
             {
                 return null;
             }
