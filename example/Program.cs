@@ -148,9 +148,17 @@ namespace Example
             {
                 return "no such object or method: " + line;
             }
-            var parameters = method.m.GetParameters();
-            method.m.Invoke(method.b, parameters.Length == 0 ? null : new[] { Convert.ChangeType(words[2], parameters[0].ParameterType) });
-            return "called " + method.m.Name;
+            try
+            {
+                var parameters = method.m.GetParameters();
+                method.m.Invoke(method.b, parameters.Length == 0 ? null : new[] { Convert.ChangeType(words[2], parameters[0].ParameterType) });
+                return "called " + method.m.Name;
+            }
+            catch (Exception e)
+            {
+                // as the player logs a handler's exception and goes on
+                return "failed: " + (e.InnerException ?? e).Message;
+            }
         }
     }
 }

@@ -18,7 +18,7 @@ namespace HttpRestfulClientHelper.Example
         private const string DEFAULT_API_URL = "https://api.openalpr.com/v3/recognize_bytes";
         private const string COUNTRY = "kr";
 
-        private static readonly HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        private static readonly HttpClient httpClient = new HttpClient();
 
         public static DetectPlateJob Instance => SingletonPattern<DetectPlateJob>.Instance;
 
@@ -33,7 +33,7 @@ namespace HttpRestfulClientHelper.Example
             {
                 var prefs = SingletonPattern<PlayerPrefsHelper>.Instance;
                 var url = prefs.GetString("plateapiurl", DEFAULT_API_URL)
-                    + "?recognize_vehicle=0&country=" + COUNTRY + "&secret_key=" + Uri.EscapeDataString(prefs.GetString("plateapikey", ""));
+                    + "?country=" + COUNTRY + "&secret_key=" + Uri.EscapeDataString(prefs.GetString("plateapikey", ""));
 
                 var response = await httpClient.PostAsync(url, new StringContent(Convert.ToBase64String(image)));
                 response.EnsureSuccessStatusCode();
