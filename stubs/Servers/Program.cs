@@ -131,30 +131,29 @@ namespace Servers
     {
         private static readonly TimeSpan FrameTime = TimeSpan.FromMilliseconds(100);
 
-        private readonly string[] frames;
+        private readonly byte[][] frames;
         private readonly object turn = new object();
         private int next = 0;
         private DateTime due = DateTime.UtcNow;
 
         public Gateway(string folder)
         {
-            frames = Directory.GetFiles(folder, "*.png", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+            frames = Directory.GetFiles(folder, "*.png", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal).Select(File.ReadAllBytes).ToArray();
         }
 
         public override async Task<StreamData> GetStreaming(AuthToken request, ServerCallContext context)
         {
-            string frame;
+            byte[] image;
             TimeSpan wait;
             lock (turn)
             {
-                frame = frames[next++ % frames.Length];
+                image = frames[next++ % frames.Length];
                 var now = DateTime.UtcNow;
                 var slot = due > now ? due : now;
                 due = slot + FrameTime;
                 wait = slot - now;
             }
             await Task.Delay(wait);
-            var image = File.ReadAllBytes(frame);
             return new StreamData { Token = request.Token, Image = ByteString.CopyFrom(image), CarDetected = StandInServers.PlateTexts(image).Count };
         }
     }
