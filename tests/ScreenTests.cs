@@ -27,6 +27,7 @@ namespace Tests
             Call("StartStream");
             Do("type InputHost localhost");
             Do("type InputPort");
+            Assert.StartsWith("no such", scene.Apply("type Status x"));
             Call("StartStream");
 
             Assert.False(Shown("Loading"));

@@ -41,6 +41,8 @@ namespace Tests
             Stream("plain");
             await gateway.ShutdownAsync();
             Assert.True(RunUntil(() => Shown("Loading")));
+            Run(6);
+            Assert.Single(LogFile().Split('\n'), line => line.Contains("StreamData NULL"));
 
             StartGateway("plain");
             View.streamImage.texture = null;

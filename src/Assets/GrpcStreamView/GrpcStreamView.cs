@@ -290,10 +290,10 @@ namespace MrGrpcStreamView
             if (streamData != null)
             { 
                 var token = ParseUtil.ParseStringToInt(streamData.Token, -1);
+                yield return Ninja.JumpToUnity;
+
                 if (streamData.Image != null && streamData.Image.Length > 0)
                 {
-                    yield return Ninja.JumpToUnity;
-
                     var data = streamData.Image.ToByteArray();
 
                     ImageConversion.LoadImage(tex, data);
@@ -637,7 +637,7 @@ namespace MrGrpcStreamView
                     
                         screenLoading.Hide();
 
-                        StartCoroutine(StartStreaming());
+                        streamingCoroutine = StartCoroutine(StartStreaming());
                         
                         this.StartFpsSchedule();
                     }
@@ -675,6 +675,7 @@ namespace MrGrpcStreamView
         private int serverRetryCount = 0;
 
         private Coroutine serverRetryCoroutine = null;
+        private Coroutine streamingCoroutine = null;
 
         IEnumerator ServerRetryCountText()
         {
@@ -713,6 +714,11 @@ namespace MrGrpcStreamView
             if (serverRetryCoroutine != null)
             {
                 StopCoroutine(serverRetryCoroutine);
+            }
+
+            if (streamingCoroutine != null)
+            {
+                StopCoroutine(streamingCoroutine);
             }
 
             StartCoroutine(StopProcessing());
