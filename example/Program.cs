@@ -137,8 +137,8 @@ namespace Example
                 case "screen":
                     return string.Join("\n", objects.Values.Where(o => o.activeInHierarchy).Select(o =>
                         o.name + " " + (o.GetComponent<TMP_Text>()?.text ?? o.GetComponent<TMP_InputField>()?.text)));
-                case "type" when words.Length > 1 && objects.GetValueOrDefault(words[1])?.GetComponent<TMP_InputField>() != null:
-                    objects[words[1]].GetComponent<TMP_InputField>().text = words.Length > 2 ? words[2] : "";
+                case "type" when words.Length > 1 && objects.GetValueOrDefault(words[1])?.GetComponent<TMP_InputField>() is TMP_InputField field:
+                    field.text = words.Length > 2 ? words[2] : "";
                     return "typed";
             }
             var method = words.Length > 1 && objects.TryGetValue(words[0], out var target)
