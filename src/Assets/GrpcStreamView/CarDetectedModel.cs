@@ -11,7 +11,7 @@ namespace MrGrpcStreamView
         public string creditMonthUsed { get; set; }
 
         // 월 전체 크레딧
-        public string creditMothTotal { get; set; }
+        public string creditMonthTotal { get; set; }
         
         public string dataType { get; set; }
         public string epochTime { get; set; }
@@ -24,7 +24,7 @@ namespace MrGrpcStreamView
 
         public override string ToString()
         {
-            return "[uuid:" + uuid + "], [creditMonthUsed:" + creditMonthUsed + "], [creditMonthTotal:" + creditMothTotal + "], [datatype:" +  dataType + "], [epochTime:" + epochTime + "], [plate:" + plate + "], [confidence:" + confidence + "]";
+            return "[uuid:" + uuid + "], [creditMonthUsed:" + creditMonthUsed + "], [creditMonthTotal:" + creditMonthTotal + "], [datatype:" +  dataType + "], [epochTime:" + epochTime + "], [plate:" + plate + "], [confidence:" + confidence + "]";
         }
     }
 }

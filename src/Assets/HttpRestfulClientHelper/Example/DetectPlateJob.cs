@@ -45,7 +45,7 @@ namespace HttpRestfulClientHelper.Example
                     dataType = (string)json["data_type"],
                     epochTime = (string)json["epoch_time"],
                     creditMonthUsed = (string)json["credits_monthly_used"],
-                    creditMothTotal = (string)json["credits_monthly_total"],
+                    creditMonthTotal = (string)json["credits_monthly_total"],
                     plate = (string)result["plate"],
                     confidence = (string)result["confidence"]
                 }).ToList();
