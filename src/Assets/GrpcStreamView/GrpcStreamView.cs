@@ -507,7 +507,7 @@ namespace MrGrpcStreamView
             Debug.Log($"<<<<< WaitNextDetect end : {canGetDetectedOfDelay}");
         }
 
-        IEnumerator UpdateLogFromeThread(string message)
+        IEnumerator UpdateLogFromThread(string message)
         {
             AddStatusString(message);
 
