@@ -116,8 +116,8 @@ namespace MrGrpcStreamView
 
         private Coroutine delayCoroutine = null;
         
-        private int startSec = 0;
-        private int endSec = 0;
+        private int startMillisecond = 0;
+        private int endMillisecond = 0;
         
         public GameObject btnCallAPI;
         public GameObject btnCallAPIToggle;
@@ -283,7 +283,7 @@ namespace MrGrpcStreamView
 
         IEnumerator GrpcStreamProcedure()
         {
-            startSec = DateTime.Now.Millisecond;
+            startMillisecond = DateTime.Now.Millisecond;
             
             streamData = gsClient.GetStreaming(streamingToken);
 
@@ -338,13 +338,13 @@ namespace MrGrpcStreamView
                     isShowingScreen = false;
                 }
                 
-                endSec = DateTime.Now.Millisecond;
+                endMillisecond = DateTime.Now.Millisecond;
 
                 var ms = 0;
 
-                if (endSec > startSec)
+                if (endMillisecond > startMillisecond)
                 {
-                    ms = endSec - startSec;
+                    ms = endMillisecond - startMillisecond;
                 }
 
                 if (ms > 0)
