@@ -630,7 +630,7 @@ namespace MrGrpcStreamView
             {
                 UnityMainThreadDispatcher.Instance().Enqueue(() =>
                 {
-                    if (result == -111)
+                    if (result == GrpcStreamClient.SERVER_READY)
                     {
                         Debug.Log("CheckServer ready");
                         isCheckingServer = false;
