@@ -309,7 +309,7 @@ namespace MrGrpcStreamView
                         Debug.Log(detectedStr);
                         AddStatusString(detectedStr);
 
-                        var task = System.Threading.Tasks.Task.Run(async () =>
+                        System.Threading.Tasks.Task.Run(async () =>
                         {
                             await DetectPlateJob.Instance.GetCarInfo(data, OnPlateDetectResult);
                             return;
@@ -888,7 +888,7 @@ namespace MrGrpcStreamView
                 
                 Log($"CallAPI => dataLength : {streamData.Image.Length}");
 
-                var task = System.Threading.Tasks.Task.Run(async () =>
+                System.Threading.Tasks.Task.Run(async () =>
                 {
                     await DetectPlateJob.Instance.GetCarInfo(data, OnPlateDetectResult);
                     return;
